@@ -108,7 +108,6 @@ namespace RalraNor
                 Size = new System.Drawing.Size(300, 27),
                 Location = new System.Drawing.Point(28, 188),
                 CharacterCasing = CharacterCasing.Upper,
-                PlaceholderText = "MM-XXXX-XXXX-XXXX-XXXX"
             };
 
             // Stays disabled until a status load reports the remote access state.
