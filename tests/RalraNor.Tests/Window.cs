@@ -107,7 +107,7 @@ namespace RalraNor.Tests
                 root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             }
             Start(Path.Combine(root, "stubs", "Provisioning", "bin", "Debug", "net10.0", "Provisioning.dll"), 45893);
-            Start(Path.Combine(root, "001_part", "src", "bin", "Debug", "net10.0", "Gateway.dll"), 45892);
+            Start(Path.Combine(root, "src", "Gateway", "bin", "Debug", "net10.0", "Gateway.dll"), 45892);
         }
 
         public string CurrentCode() => Code(Task.Run(() => _client.GetStringAsync("/api/local/pairing")).Result);
